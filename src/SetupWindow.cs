@@ -190,20 +190,20 @@ namespace SignalNZB.Packaging
 				if (!Acquire(updating, 0)) throw new IOException("Another SignalNZB update is already in progress.");
 				try
 				{
-				WaitForExit(id, ticks);
-				using (var instance = new Mutex(false, mutexName))
-				{
-					if (!Acquire(instance, 2000)) throw new IOException("SignalNZB is already running. Exit it before applying this update.");
-					try
+					WaitForExit(id, ticks);
+					using (var instance = new Mutex(false, mutexName))
 					{
-						if (File.Exists(target))
-							using (FileStream old = File.OpenRead(target)) previousDigest = UpdateHandoff.Hash(old);
-						try { code = install(); }
-						catch (Exception ex) { caught = ex; }
+						if (!Acquire(instance, 2000)) throw new IOException("SignalNZB is already running. Exit it before applying this update.");
+						try
+						{
+							if (File.Exists(target))
+								using (FileStream old = File.OpenRead(target)) previousDigest = UpdateHandoff.Hash(old);
+							try { code = install(); }
+							catch (Exception ex) { caught = ex; }
+						}
+						finally { instance.ReleaseMutex(); }
 					}
-					finally { instance.ReleaseMutex(); }
-				}
-				if (code == 0) UpdateHandoff.RestartVerified(target, version, digest);
+					if (code == 0) UpdateHandoff.RestartVerified(target, version, digest);
 				}
 				finally { updating.ReleaseMutex(); }
 			}

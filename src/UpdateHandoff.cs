@@ -73,11 +73,11 @@ namespace SignalNZB
 			string heading = "SignalNZB " + version.ToString(3);
 			string body = Resource(app, "SignalNZB.ReleaseNotes");
 			string markdown = FormatReleaseNotes(heading, body);
-				Directory.CreateDirectory(cache);
-				string notes = Path.Combine(cache, "SignalNZB-" + version.ToString(3) + "-changes.txt");
-				File.WriteAllText(notes, markdown, new UTF8Encoding(true));
-				try { openNotes(notes); }
-				catch (Exception error) { throw new IOException("The release notes are saved at " + notes + ". " + error.Message, error); }
+			Directory.CreateDirectory(cache);
+			string notes = Path.Combine(cache, "SignalNZB-" + version.ToString(3) + "-changes.txt");
+			File.WriteAllText(notes, markdown, new UTF8Encoding(true));
+			try { openNotes(notes); }
+			catch (Exception error) { throw new IOException("The release notes are saved at " + notes + ". " + error.Message, error); }
 		}
 		internal static void RestartVerified(string appPath, Version expected, string digest)
 		{
