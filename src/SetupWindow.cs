@@ -146,9 +146,9 @@ namespace SignalNZB.Packaging
 				long ticks;
 				if (!int.TryParse(processId, out id) || id <= 0 || !long.TryParse(startTicks, out ticks) || ticks <= 0)
 					throw new InvalidDataException("Invalid update handoff.");
-				Assembly core = typeof(SetupWindow).Assembly;
-				return ApplyUpdateCore(id, ticks, AppPath, core.GetName().Version,
-					UpdateHandoff.Resource(core, "SignalNZB.AppSha256"),
+				Assembly setup = typeof(SetupWindow).Assembly;
+				return ApplyUpdateCore(id, ticks, AppPath, setup.GetName().Version,
+					UpdateHandoff.Resource(setup, "SignalNZB.AppSha256"),
 					"Local\\SignalNZB-" + System.Security.Principal.WindowsIdentity.GetCurrent().User.Value,
 					() => InstallPackage(true),
 					message => MessageBox.Show(message, "SignalNZB update"));

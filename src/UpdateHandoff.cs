@@ -72,10 +72,10 @@ namespace SignalNZB
 			if (Array.IndexOf(app.GetManifestResourceNames(), "SignalNZB.ReleaseNotes") < 0) return;
 			string heading = "SignalNZB " + version.ToString(3);
 			string body = Resource(app, "SignalNZB.ReleaseNotes");
-			string markdown = FormatReleaseNotes(heading, body);
+			string text = FormatReleaseNotes(heading, body);
 			Directory.CreateDirectory(cache);
 			string notes = Path.Combine(cache, "SignalNZB-" + version.ToString(3) + "-changes.txt");
-			File.WriteAllText(notes, markdown, new UTF8Encoding(true));
+			File.WriteAllText(notes, text, new UTF8Encoding(true));
 			try { openNotes(notes); }
 			catch (Exception error) { throw new IOException("The release notes are saved at " + notes + ". " + error.Message, error); }
 		}
