@@ -13,7 +13,7 @@ namespace SignalNZB.Packaging
 	{
 		static readonly string AppPath = Path.Combine(
 			Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-			"Programs", "SignalNZB", "SignalNZB.exe");
+			"Programs", "SignalNZB", Edition.ApplicationFile);
 		readonly Label detail;
 		readonly Button install;
 		bool installing;
@@ -149,7 +149,7 @@ namespace SignalNZB.Packaging
 				Assembly setup = typeof(SetupWindow).Assembly;
 				return ApplyUpdateCore(id, ticks, AppPath, setup.GetName().Version,
 					UpdateHandoff.Resource(setup, "SignalNZB.AppSha256"),
-					"Local\\SignalNZB-" + System.Security.Principal.WindowsIdentity.GetCurrent().User.Value,
+					Edition.InstancePrefix + System.Security.Principal.WindowsIdentity.GetCurrent().User.Value,
 					() => InstallPackage(true),
 					message => MessageBox.Show(message, "SignalNZB update"));
 			}
